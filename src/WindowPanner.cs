@@ -177,7 +177,21 @@ public sealed class WindowPanner
         InvalidateTargets();
         foreach (var (hwnd, d) in _disp)
         {
-            if (NativeMethods.IsWindow(hwnd) && NativeMethods.GetWindowRect(hwnd, out var rect))
+            // 最小化・最大化中は GetWindowRect が元に戻したときの位置を示さないので、
+            // その位置(rcNormalPosition)を戻す
+            int style = NativeMethods.GetWindowLong(hwnd, NativeMethods.GWL_STYLE);
+            var wp = new NativeMethods.WINDOWPLACEMENT { length = Marshal.SizeOf<NativeMethods.WINDOWPLACEMENT>() };
+            if ((style & (NativeMethods.WS_MINIMIZE | NativeMethods.WS_MAXIMIZE)) != 0
+                && NativeMethods.GetWindowPlacement(hwnd, ref wp))
+            {
+                wp.rcNormalPosition.Left -= d.X;
+                wp.rcNormalPosition.Right -= d.X;
+                wp.rcNormalPosition.Top -= d.Y;
+                wp.rcNormalPosition.Bottom -= d.Y;
+                if ((style & NativeMethods.WS_VISIBLE) == 0) wp.showCmd = NativeMethods.SW_HIDE;  // 隠れているものは隠したまま
+                NativeMethods.SetWindowPlacement(hwnd, ref wp);
+            }
+            else if (NativeMethods.IsWindow(hwnd) && NativeMethods.GetWindowRect(hwnd, out var rect))
             {
                 NativeMethods.SetWindowPos(hwnd, nint.Zero,
                     rect.Left - d.X, rect.Top - d.Y, 0, 0,
@@ -309,6 +323,9 @@ public sealed class WindowPanner
         if (moving)
         {
             ApplyMoves();
+            // 途中で矢印やシークに替わっても合うよう、オフセットも同じ歩幅で0へ近づける
+            OffsetX -= Math.Sign(OffsetX) * Math.Min(Math.Abs(OffsetX), StepFor(OffsetX));
+            OffsetY -= Math.Sign(OffsetY) * Math.Min(Math.Abs(OffsetY), StepFor(OffsetY));
             if (now - _lastSaveTicks > Stopwatch.Frequency)
             {
                 _lastSaveTicks = now;
@@ -318,11 +335,9 @@ public sealed class WindowPanner
             return;
         }
 
-        // ズレが消えたらホームへ到着
-        _homing = false;
-        OffsetX = OffsetY = 0;
-        _timer.Stop();
-        PersistOffset();  // 到着の即時書き込み
+        // 追っているウィンドウのズレが消えたらホームへ到着。絞りの外や最小化中で追っていない
+        // ウィンドウのズレもここで戻し、オフセットを0にして即時に書き込む
+        ReturnHomeImmediately();
     }
 
     // ずらしたことを忘れ、各ウィンドウをそのモニターの作業領域に収める
