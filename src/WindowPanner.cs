@@ -122,9 +122,9 @@ public sealed class WindowPanner
     {
         int x = OffsetX, y = OffsetY;
         // Offset alone cannot mark "away from home" when windows are still displaced but the
-        // offsets sum to zero, so X is forced to 1 to keep the saved pair non-zero while _disp has
-        // entries.
-        if ((x != 0 || y != 0) == false && _disp.Count > 0)
+        // offsets are both zero, so X is forced to 1 to keep the saved pair non-zero while _disp
+        // has entries.
+        if (x == 0 && y == 0 && _disp.Count > 0)
         {
             x = 1;
         }
