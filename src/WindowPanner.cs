@@ -584,8 +584,7 @@ public sealed class WindowPanner
         if ((style & NativeMethods.WS_VISIBLE) == 0 || (style & NativeMethods.WS_MINIMIZE) != 0) return false;
         if ((style & NativeMethods.WS_MAXIMIZE) != 0) return false;  // 最大化中は動かさない
 
-        uint pid;
-        NativeMethods.GetWindowThreadProcessId(hwnd, out pid);
+        NativeMethods.GetWindowThreadProcessId(hwnd, out var pid);
         if (pid == _ownPid) return false;
 
         // The cloaked check counts only when DwmGetWindowAttribute succeeds; on failure the window
